@@ -206,7 +206,7 @@ public class SplatCropCommand : Command
                 int optRotate = gp.AddOption("Rotate");
                 int optReset = gp.AddOption("Reset");
 
-                var res = gp.Get(acceptFirstPoint: true);
+                var res = gp.Get(onMouseUp: true);
                 if (res == GetResult.Cancel) return Result.Cancel;
                 // Enter breaks out to commit; Cancel returns early, so the rebuild below runs only
                 // on accept.

@@ -1,6 +1,7 @@
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
+using GaussianSplat.Data;
 using GaussianSplat.Doc;
 using GaussianSplat.Render;
 

@@ -3,6 +3,7 @@ using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.Geometry;
+using GaussianSplat.Data;
 using GaussianSplat.Doc;
 using GaussianSplat.Render;
 

@@ -23,4 +23,67 @@ internal ref struct GlStateScope
     /// </summary>
     private byte _blend, _depthTest, _cull;
     private int _depthMask;
+
+    /// <summary>Captures the state; the active texture unit is left as it was found.</summary>
+    public static GlStateScope Begin()
+    {
+        var s = new GlStateScope
+        {
+            _program = GL.GetInt(GL.CURRENT_PROGRAM),
+            _vao = GL.GetInt(GL.VERTEX_ARRAY_BINDING),
+            _arrayBuffer = GL.GetInt(GL.ARRAY_BUFFER_BINDING),
+            _texBufferBinding = GL.GetInt(GL.TEXTURE_BUFFER_BINDING),
+            _activeTexture = GL.GetInt(GL.ACTIVE_TEXTURE),
+            _srcRgb = GL.GetInt(GL.BLEND_SRC_RGB),
+            _dstRgb = GL.GetInt(GL.BLEND_DST_RGB),
+            _srcA = GL.GetInt(GL.BLEND_SRC_ALPHA),
+            _dstA = GL.GetInt(GL.BLEND_DST_ALPHA),
+            _eqRgb = GL.GetInt(GL.BLEND_EQUATION_RGB),
+            _eqA = GL.GetInt(GL.BLEND_EQUATION_ALPHA),
+            _blend = GL.glIsEnabled(GL.BLEND),
+            _depthTest = GL.glIsEnabled(GL.DEPTH_TEST),
+            _cull = GL.glIsEnabled(GL.CULL_FACE),
+            _depthMask = GL.GetInt(GL.DEPTH_WRITEMASK),
+            _texBinding = BindingOf(TextureUnit),
+            _shTexBinding = BindingOf(ShTextureUnit),
+            _maskTexBinding = BindingOf(MaskTextureUnit),
+        };
+        unsafe { GL.glActiveTexture((uint)s._activeTexture); }
+        return s;
+    }
+
+    public unsafe void Dispose()
+    {
+        GL.glUseProgram((uint)_program);
+        GL.glBindVertexArray((uint)_vao);
+        GL.glBindBuffer(GL.ARRAY_BUFFER, (uint)_arrayBuffer);
+        GL.glBindBuffer(GL.TEXTURE_BUFFER, (uint)_texBufferBinding);
+        Rebind(TextureUnit, _texBinding);
+        Rebind(ShTextureUnit, _shTexBinding);
+        Rebind(MaskTextureUnit, _maskTexBinding);
+        GL.glActiveTexture((uint)_activeTexture);
+        GL.glBlendFuncSeparate((uint)_srcRgb, (uint)_dstRgb, (uint)_srcA, (uint)_dstA);
+        GL.glBlendEquationSeparate((uint)_eqRgb, (uint)_eqA);
+        SetEnabled(GL.BLEND, _blend);
+        SetEnabled(GL.DEPTH_TEST, _depthTest);
+        SetEnabled(GL.CULL_FACE, _cull);
+        GL.glDepthMask((byte)_depthMask);
+    }
+
+    private static unsafe int BindingOf(uint unit)
+    {
+        GL.glActiveTexture(GL.TEXTURE0 + unit);
+        return GL.GetInt(GL.TEXTURE_BINDING_BUFFER);
+    }
+
+    private static unsafe void Rebind(uint unit, int texture)
+    {
+        GL.glActiveTexture(GL.TEXTURE0 + unit);
+        GL.glBindTexture(GL.TEXTURE_BUFFER, (uint)texture);
+    }
+
+    private static void SetEnabled(uint cap, byte on)
+    {
+        if (on != 0) GL.glEnable(cap); else GL.glDisable(cap);
+    }
 }

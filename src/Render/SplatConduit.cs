@@ -129,7 +129,7 @@ internal sealed class SplatConduit : DisplayConduit
             AutoCropResult? mask = null;
             if (crop.Floaters)
             {
-                mask = asset.GetAutoCrop(crop.Strength);
+                mask = asset.GetAutoCrop(crop.Strength, false);
                 // With the floaters crop on, a proxy whose mask is not built yet is skipped
                 // entirely rather than drawn uncropped.
                 if (mask is null) continue;
@@ -199,7 +199,7 @@ internal sealed class SplatConduit : DisplayConduit
             // Only the third row of the modelview is passed, which is enough for view-space depth.
             // The costlier sort is allowed only when the display is not in dynamic redraw.
             sorter.Request(modelview.M20, modelview.M21, modelview.M22, modelview.M23,
-                expensiveOk: !e.Display.IsDynamicDisplay);
+                synchronous: !e.Display.IsDynamicDisplay);
 
             if (!r.Draw(it, sorter, vp.Id, modelview, proj, w, h, SplatScale, gamma, MaxShDegree))
             {
