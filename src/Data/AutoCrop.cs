@@ -63,11 +63,10 @@ public static class AutoCrop
             keys[i] = -1;
             // Non-finite centres, and centres more than a million cells away, are floaters outright.
             if (!IsFinite(p, i)) { hidden[i] = 1; continue; }
-            var c = new long[3];
-            for (int axis = 0; axis < 3; axis++)
-                c[axis] = (long)Math.Floor((p[i * 3 + axis] - lo[axis]) / cell);
-            if (Math.Abs(c[0]) > CellRange || Math.Abs(c[1]) > CellRange || Math.Abs(c[2]) > CellRange) { hidden[i] = 1; continue; }
-            keys[i] = Pack(c[0], c[1], c[2]);
+            double cx = Math.Floor((p[i * 3] - lo[0]) / cell), cy = Math.Floor((p[i * 3 + 1] - lo[1]) / cell),
+                cz = Math.Floor((p[i * 3 + 2] - lo[2]) / cell);
+            if (Math.Abs(cx) > CellRange || Math.Abs(cy) > CellRange || Math.Abs(cz) > CellRange) { hidden[i] = 1; continue; }
+            keys[i] = Pack((long)cx, (long)cy, (long)cz);
             counts[keys[i]] = counts.GetValueOrDefault(keys[i]) + 1;
         }
 

@@ -63,7 +63,6 @@ namespace GaussianSplat.Doc
             if (select) proxy.Select(true);
             RhinoApp.WriteLine($"Gaussian Splat: imported {name}: {asset.Data.Count:N0} splats, SH degree {asset.Data.ShDegree}" +
                 (leveled ? $", floor leveled (tilt {tilt:F1}°)." : "."));
-            doc.Views.Redraw();
             return proxy.Id;
         }
     }

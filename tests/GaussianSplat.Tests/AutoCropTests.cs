@@ -54,13 +54,14 @@ public class AutoCropTests
     }
 
     [Fact]
-    public void NonFiniteCentresAreHiddenAndAScatteredSceneKeepsTheRest()
+    public void NonFiniteAndFarOutCentresAreHiddenAndAScatteredSceneKeepsTheRest()
     {
-        var splats = new List<Splat> { new(0, 0, 0, 1, 0, 0), new(float.NaN, 0, 0, 1, 0, 0), new(1.2f, 0, 0, 0, 1, 0), new(0, float.PositiveInfinity, 0, 0, 0, 1), new(0, 0, 1.2f, 0, 0, 1) };
+        var splats = new List<Splat> { new(0, 0, 0, 1, 0, 0), new(float.NaN, 0, 0, 1, 0, 0), new(1.2f, 0, 0, 0, 1, 0),
+            new(0, float.PositiveInfinity, 0, 0, 0, 1), new(0, 0, 1.2f, 0, 0, 1), new(3e38f, 0, 0, 1, 1, 1) };
 
         var result = AutoCrop.Compute(Scene(splats), CropStrength.High);
 
-        Assert.Equal(new byte[] { 0, 1, 0, 1, 0 }, result.Hidden.Select(h => (byte)(h == 0 ? 0 : 1)));
+        Assert.Equal(new byte[] { 0, 1, 0, 1, 0, 1 }, result.Hidden.Select(h => (byte)(h == 0 ? 0 : 1)));
         Assert.Equal(3, result.Kept);
     }
 }
