@@ -10,7 +10,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-  public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, X = 3, RoundSimple = 8 }
+  public enum PointStyle { X = 3, RoundSimple = 8 }
 
   /// <summary>Has none of Rhino's members; the plug-in reads them by reflection and falls back.</summary>
   public class DisplayPipelineAttributes

@@ -171,7 +171,6 @@ namespace Rhino.DocObjects
   {
     private readonly RhinoObject _object;
     public ObjRef(RhinoObject rhinoObject) { _object = rhinoObject; }
-    public Guid ObjectId => _object.Id;
     public RhinoObject Object() => _object;
   }
 

@@ -7,12 +7,11 @@ using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Geometry.Intersect;
 using Rhino.Runtime;
 
 namespace Rhino.Input
 {
-  public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Point = 6, Object = 12, String = 14 }
+  public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Point = 6, Object = 12 }
 
   public static class RhinoGet
   {
@@ -245,7 +244,6 @@ namespace Rhino.Input.Custom
 
     public ObjRef Object(int index) => _objects[index];
     public ObjRef[] Objects() => _objects.ToArray();
-    public int ObjectCount => _objects.Count;
   }
 
   public class GetPointMouseEventArgs : EventArgs
@@ -262,17 +260,13 @@ namespace Rhino.Input.Custom
 
   public class GetPoint : GetBaseClass
   {
-    private Point3d _point = Point3d.Unset;
-
     public void PermitObjectSnap(bool permit) { }
     public void PermitOrthoSnap(bool permit) { }
 
-    public Point3d Point() => _point;
-
     public GetResult Get() => Get(false);
 
-    /// <summary>"Drag x0,y0 x1,y1" presses the left button at x0,y0 and, when the point is taken on
-    /// mouse up, moves to x1,y1 before releasing it.</summary>
+    /// <summary>A typed "x,y,z" is a world point. "Drag x0,y0 x1,y1" presses the left button at x0,y0
+    /// and, when the point is taken on mouse up, moves to x1,y1 before releasing it.</summary>
     public GetResult Get(bool onMouseUp) => Prompt(token =>
     {
       if (token.Equals("Drag", StringComparison.OrdinalIgnoreCase))
@@ -282,19 +276,11 @@ namespace Rhino.Input.Custom
         var to = StandInHost.ParsePixel(StandInHost.NextToken());
         OnMouseDown(new GetPointMouseEventArgs(viewport, from, true));
         if (onMouseUp) OnMouseMove(new GetPointMouseEventArgs(viewport, to, true));
-        var at = onMouseUp ? to : from;
-        viewport.GetFrustumLine(at.X, at.Y, out var line);
-        _point = Intersection.LinePlane(line, Plane.WorldXY, out var t) ? line.PointAt(t) : line.From;
         return GetResult.Point;
       }
       var xyz = token.Split(',');
-      if (xyz.Length == 3 && xyz.All(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
-      {
-        _point = new Point3d(double.Parse(xyz[0], CultureInfo.InvariantCulture), double.Parse(xyz[1], CultureInfo.InvariantCulture),
-          double.Parse(xyz[2], CultureInfo.InvariantCulture));
-        return GetResult.Point;
-      }
-      return null;
+      return xyz.Length == 3 && xyz.All(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+        ? GetResult.Point : null;
     });
 
     protected virtual void OnMouseDown(GetPointMouseEventArgs e) { }

@@ -51,9 +51,9 @@ namespace Rhino.FileIO
 
 namespace Rhino.PlugIns
 {
-  public enum LoadReturnCode { ErrorNoDialog = -1, ErrorShowDialog = 0, Success = 1 }
+  public enum LoadReturnCode { Success = 1 }
 
-  public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2 }
+  public enum PlugInLoadTime { AtStartup = 1, WhenNeeded = 2 }
 
   public abstract class PlugIn
   {
