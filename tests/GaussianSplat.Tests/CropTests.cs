@@ -6,20 +6,12 @@ namespace GaussianSplat.Tests;
 /// <summary>Job 7 (SplatCrop) and job 8 (double-click).</summary>
 public class CropTests : HostTest
 {
-    /// <summary>A 15 x 15 x 15 block with three far-off single splats, imported unleveled and zoomed to.</summary>
-    private Transform ImportBlock()
-    {
-        var file = SplatFiles.Ply(PathOf("block.ply"), SplatFiles.YDown(SplatFiles.Block(15, 0, 0, 0, 1).Concat(SplatFiles.Floaters)));
-        Run($"-SplatImport \"{file}\" LevelFloor=No Enter Zoom Extents");
-        return BoxToWorld(Assert.Single(Splats));
-    }
-
     [Fact]
     public void DraggingTheXFaceHandleHalfwayInHalvesTheBoxAlongX()
     {
-        var box = ImportBlock();
+        var box = ImportBlock(15);
 
-        Run($"SelAll SplatCrop Drag {Pixel(box * new Point3d(1, 0.5, 0.5))} {Pixel(box * new Point3d(0.5, 0.5, 0.5))} Enter");
+        Run($"SelAll SplatCrop {DragXFaceHalfway(box)} Enter");
 
         var after = BoxToWorld(Splats[0]);
         Assert.Equal(box.M00 / 2, after.M00, box.M00 * 0.03);
@@ -31,7 +23,7 @@ public class CropTests : HostTest
     [Fact]
     public void EachOptionDoesWhatItsNameSays()
     {
-        var box = ImportBlock();
+        var box = ImportBlock(15);
 
         Assert.Contains("Auto-crop (Medium) kept 3,375 of 3,378 splats.", Run("SelAll SplatCrop Auto Enter"));
         var high = Run("SelAll SplatCrop Strength=High Auto Enter").Split("Auto-crop (High) kept ")[1];
@@ -57,11 +49,11 @@ public class CropTests : HostTest
     [Fact]
     public void EscapeLeavesTheObjectAsItWas()
     {
-        var box = ImportBlock();
+        var box = ImportBlock(15);
         var id = Splats[0].Id;
         var crop = Splats[0].Crop.ToString();
 
-        Run($"SelAll SplatCrop Drag {Pixel(box * new Point3d(1, 0.5, 0.5))} {Pixel(box * new Point3d(0.5, 0.5, 0.5))} Strength=High Rotate 30 Escape");
+        Run($"SelAll SplatCrop {DragXFaceHalfway(box)} Strength=High Rotate 30 Escape");
 
         Assert.Equal(id, Splats[0].Id);
         Assert.Equal(box, BoxToWorld(Splats[0]));
@@ -71,7 +63,7 @@ public class CropTests : HostTest
     [Fact]
     public void TheCropIsStoredInTextAndReadBackByTheObject()
     {
-        ImportBlock();
+        ImportBlock(15);
 
         Run("SelAll SplatCrop Strength=Low Floaters=Hide Enter");
 
@@ -88,7 +80,7 @@ public class CropTests : HostTest
     [Fact]
     public void DoubleClickOnASelectedSplatsBoxOpensTheCropPrompt()
     {
-        var box = ImportBlock();
+        var box = ImportBlock(15);
         const string prompt = "Drag a face handle to crop";
         string center = Pixel(box * new Point3d(0.5, 0.5, 0.5));
 

@@ -7,18 +7,11 @@ namespace GaussianSplat.Tests;
 /// <summary>Job 9 (SplatToPointCloud) and job 11 (reopen).</summary>
 public class DocumentTests : HostTest
 {
-    private void ImportBlock()
-    {
-        var file = SplatFiles.Ply(PathOf("block.ply"), SplatFiles.YDown(SplatFiles.Block(16, 0, 0, 0, 1).Concat(SplatFiles.Floaters)));
-        Run($"-SplatImport \"{file}\" LevelFloor=No Enter Zoom Extents");
-    }
-
     [Fact]
     public void SplatToPointCloudAddsTheColouredSplatsInsideTheCropBox()
     {
-        ImportBlock();
-        var box = BoxToWorld(Splats[0]);
-        Run($"SelAll SplatCrop Drag {Pixel(box * new Point3d(1, 0.5, 0.5))} {Pixel(box * new Point3d(0.5, 0.5, 0.5))} Enter");
+        var box = ImportBlock(16);
+        Run($"SelAll SplatCrop {DragXFaceHalfway(box)} Enter");
         Assert.True(BoxToWorld(Splats[0]).TryGetInverse(out var worldToBox));
 
         Assert.Contains("Created 1 point cloud(s).", Run("SelAll SplatToPointCloud"));
@@ -37,10 +30,9 @@ public class DocumentTests : HostTest
     [Fact]
     public void SaveAsThenOpenRestoresTheSplatObjects()
     {
-        ImportBlock();
+        var box = ImportBlock(16);
         Run("SelAll SplatToPointCloud");
         var path = Splats[0].SourcePath;
-        var box = BoxToWorld(Splats[0]);
         var file = PathOf("scene.3dm");
 
         Run($"SaveAs \"{file}\" Open \"{file}\"");

@@ -46,6 +46,18 @@ public abstract class HostTest : IDisposable
 
     protected static List<SplatProxyObject> Splats => Doc.Objects.OfType<SplatProxyObject>().ToList();
 
+    /// <summary>An n x n x n block of unit size with three far-off single splats, imported unleveled and zoomed to.</summary>
+    protected Transform ImportBlock(int n)
+    {
+        var file = SplatFiles.Ply(PathOf("block.ply"), SplatFiles.YDown(SplatFiles.Block(n, 0, 0, 0, 1).Concat(SplatFiles.Floaters)));
+        Run($"-SplatImport \"{file}\" LevelFloor=No Enter Zoom Extents");
+        return BoxToWorld(Assert.Single(Splats));
+    }
+
+    /// <summary>The Drag from the box's +X face handle to the box's centre, halfway in.</summary>
+    protected static string DragXFaceHalfway(Transform box) =>
+        $"Drag {Pixel(box * new Point3d(1, 0.5, 0.5))} {Pixel(box * new Point3d(0.5, 0.5, 0.5))}";
+
     protected static Transform BoxToWorld(SplatProxyObject splat)
     {
         Assert.True(splat.TryGetBoxToWorld(out var boxToWorld));
