@@ -144,7 +144,7 @@ public static class Placement
             // Percentile clipping: with trim 0.01 and 1001 values the bounds are values[10] and
             // values[990].
             lo[axis] = values[(int)(trim * (values.Length - 1))];
-            hi[axis] = values[(int)((1 - trim) * (values.Length - 1))];
+            hi[axis] = values[values.Length - 1 - (int)(trim * (values.Length - 1))];
         }
         // Padding is 1 % of the box diagonal plus a tiny constant so a flat or single-point cloud
         // still gets a non-zero box.

@@ -76,9 +76,9 @@ namespace GaussianSplat.Doc
             // Evenly subsamples when the kept count exceeds the budget; for example, 120,000
             // splats at a 60,000 budget takes every second one.
             double step = Math.Max(1.0, keep.Count / (double)budget);
-            for (double s = 0; s < keep.Count; s += step)
+            for (int j = 0, count = Math.Min(keep.Count, budget); j < count; j++)
             {
-                int i = keep[(int)s];
+                int i = keep[(int)(j * step)];
                 int c = i * 6;
                 Eigen3.Solve(cov[c], cov[c + 1], cov[c + 2], cov[c + 3], cov[c + 4], cov[c + 5], out var vals, out var vecs);
 

@@ -126,15 +126,15 @@ namespace GaussianSplat.Render
 
       float ax = (float)p[0], ay = (float)p[1], az = (float)p[2], aw = (float)p[3];
 
-      // depth = dot(pos, axis) + aw. Non-finite depths are pushed to the far
-      // negative end of the range.
+      // depth = dot(pos, axis) + aw. Non-finite depths are left out of the
+      // range and take key 0, the far end.
       float[] pos = _positions;
       float dmin = float.MaxValue, dmax = float.MinValue;
       for (int i = 0, j = 0; i < n; i++, j += 3)
       {
         float depth = ax * pos[j] + ay * pos[j + 1] + az * pos[j + 2] + aw;
         if (!float.IsFinite(depth))
-          depth = -float.MaxValue / 2;
+        { _depths[i] = -float.MaxValue / 2; continue; }
         _depths[i] = depth;
         if (depth < dmin) dmin = depth;
         if (depth > dmax) dmax = depth;

@@ -24,7 +24,7 @@ namespace Rhino.Runtime
 
     /// <summary>Where plug-in settings files are kept.</summary>
     public static string SettingsFolder { get; set; } =
-      Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "RhinoStandIn");
+      Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify), "RhinoStandIn");
 
     /// <summary>Loads a constructed plug-in: its commands, its settings file, OnLoad, its file types.</summary>
     public static bool Load(PlugIn plugIn)

@@ -6,22 +6,10 @@ namespace GaussianSplat.Tests;
 /// <summary>The floater rule that the auto-crop, the conduit's mask and SplatToPointCloud rest on.</summary>
 public class AutoCropTests
 {
-    private static SplatData Scene(IEnumerable<Splat> splats)
-    {
-        var list = splats.ToList();
-        var data = new SplatData(list.Count);
-        for (int i = 0; i < list.Count; i++)
-        {
-            var s = list[i];
-            data.Set(i, s.X, s.Y, s.Z, s.Size, s.Size, s.Size, 1, 0, 0, 0, s.R, s.G, s.B, s.Alpha);
-        }
-        return data;
-    }
-
     [Fact]
     public void TheDenseBlockIsKeptAndFarOffSinglesAreHidden()
     {
-        var result = AutoCrop.Compute(Scene(SplatFiles.Block(15, 0, 0, 0, 1).Concat(SplatFiles.Floaters)), CropStrength.Medium);
+        var result = AutoCrop.Compute(SplatFiles.Scene(SplatFiles.Block(15, 0, 0, 0, 1).Concat(SplatFiles.Floaters)), CropStrength.Medium);
 
         Assert.Equal(3375, result.Kept);
         Assert.All(result.Hidden.Take(3375), h => Assert.Equal(0, h));
@@ -38,7 +26,7 @@ public class AutoCropTests
             double r = 1 + 3 * random.NextDouble() * random.NextDouble(), a = random.NextDouble() * 2 * Math.PI, b = Math.Acos(2 * random.NextDouble() - 1);
             return new Splat((float)(r * Math.Sin(b) * Math.Cos(a)), (float)(r * Math.Sin(b) * Math.Sin(a)), (float)(r * Math.Cos(b)), 1, 1, 1);
         });
-        var data = Scene(SplatFiles.Block(15, -0.5f, -0.5f, -0.5f, 1).Concat(halo));
+        var data = SplatFiles.Scene(SplatFiles.Block(15, -0.5f, -0.5f, -0.5f, 1).Concat(halo));
 
         var low = AutoCrop.Compute(data, CropStrength.Low);
         var medium = AutoCrop.Compute(data, CropStrength.Medium);
@@ -59,7 +47,7 @@ public class AutoCropTests
         var splats = new List<Splat> { new(0, 0, 0, 1, 0, 0), new(float.NaN, 0, 0, 1, 0, 0), new(1.2f, 0, 0, 0, 1, 0),
             new(0, float.PositiveInfinity, 0, 0, 0, 1), new(0, 0, 1.2f, 0, 0, 1), new(3e38f, 0, 0, 1, 1, 1) };
 
-        var result = AutoCrop.Compute(Scene(splats), CropStrength.High);
+        var result = AutoCrop.Compute(SplatFiles.Scene(splats), CropStrength.High);
 
         Assert.Equal(new byte[] { 0, 1, 0, 1, 0, 1 }, result.Hidden.Select(h => (byte)(h == 0 ? 0 : 1)));
         Assert.Equal(3, result.Kept);

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Text;
+using GaussianSplat.Data;
 using ZstdSharp;
 
 namespace GaussianSplat.Tests;
@@ -7,10 +9,23 @@ namespace GaussianSplat.Tests;
 /// <summary>A splat as the tests write it: centre, colour, opacity and an isotropic size.</summary>
 public record struct Splat(float X, float Y, float Z, float R, float G, float B, float Alpha = 0.99f, float Size = 0.02f);
 
-/// <summary>Writes splat scenes as 3DGS binary PLY and as SPZ v2, v3 (gzip) and v4 (zstd).</summary>
+/// <summary>Writes splat scenes as 3DGS binary PLY and as SPZ v2, v3 (gzip) and v4 (zstd), or decoded as SplatData.</summary>
 public static class SplatFiles
 {
     const float C0 = 0.2820948f;
+
+    /// <summary>The splats as a reader leaves them in SplatData, unturned.</summary>
+    public static SplatData Scene(IEnumerable<Splat> splats)
+    {
+        var list = splats.ToList();
+        var data = new SplatData(list.Count);
+        for (int i = 0; i < list.Count; i++)
+        {
+            var s = list[i];
+            data.Set(i, s.X, s.Y, s.Z, s.Size, s.Size, s.Size, 1, 0, 0, 0, s.R, s.G, s.B, s.Alpha);
+        }
+        return data;
+    }
 
     /// <summary>A block of n x n x n splats filling the cube from <paramref name="min"/> with edge <paramref name="edge"/>.</summary>
     public static List<Splat> Block(int n, float minX, float minY, float minZ, float edge, float r = 0.8f, float g = 0.3f, float b = 0.2f)
@@ -73,6 +88,38 @@ public static class SplatFiles
         return path;
     }
 
+    /// <summary>
+    /// A PLY file in <paramref name="format"/> ("ascii", "binary_little_endian", "binary_big_endian") with
+    /// the given elements; properties read "float x, uchar red", and each row holds one value per property.
+    /// </summary>
+    public static string PlyOf(string path, string format, params (string Name, string Properties, double[][] Rows)[] elements)
+    {
+        var types = elements.Select(e => e.Properties.Split(", ").Select(p => p.Split(' ')[0]).ToArray()).ToArray();
+        var header = new StringBuilder($"ply\nformat {format} 1.0\n");
+        foreach (var e in elements)
+            header.Append($"element {e.Name} {e.Rows.Length}\n").Append(string.Concat(e.Properties.Split(", ").Select(p => $"property {p}\n")));
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write(Encoding.ASCII.GetBytes(header.Append("end_header\n").ToString()));
+        for (int e = 0; e < elements.Length; e++)
+            foreach (var row in elements[e].Rows)
+            {
+                if (format == "ascii") w.Write(Encoding.ASCII.GetBytes(string.Join(" ", row.Select(v => v.ToString(CultureInfo.InvariantCulture))) + "\n"));
+                else for (int k = 0; k < row.Length; k++)
+                {
+                    var bytes = types[e][k] switch
+                    {
+                        "uchar" => new[] { (byte)row[k] },
+                        "short" => BitConverter.GetBytes((short)row[k]),
+                        "double" => BitConverter.GetBytes(row[k]),
+                        _ => BitConverter.GetBytes((float)row[k]),
+                    };
+                    if (format == "binary_big_endian") Array.Reverse(bytes);
+                    w.Write(bytes);
+                }
+            }
+        return path;
+    }
+
     /// <summary>A plain Stanford mesh PLY: one triangle.</summary>
     public static string MeshPly(string path)
     {
@@ -107,12 +154,18 @@ public static class SplatFiles
             if (version >= 3) BitConverter.GetBytes(3u << 30).CopyTo(rotations, i * 4); // w largest, x y z zero
             else rotations[i * 3] = rotations[i * 3 + 1] = rotations[i * 3 + 2] = 128;
         }
+        return SpzOf(path, version, n, 0, positions, alpha, colors, scales, rotations);
+    }
+
+    /// <summary>SPZ of raw streams with 12 fractional position bits: v1 to v3 gzip-wrapped, v4 with zstd streams behind a TOC.</summary>
+    public static string SpzOf(string path, int version, int count, int shDegree, params byte[][] streams)
+    {
         var header = new byte[version >= 4 ? 32 : 16];
         BitConverter.GetBytes(0x5053474Eu).CopyTo(header, 0);
         BitConverter.GetBytes((uint)version).CopyTo(header, 4);
-        BitConverter.GetBytes((uint)n).CopyTo(header, 8);
+        BitConverter.GetBytes((uint)count).CopyTo(header, 8);
+        header[12] = (byte)shDegree;
         header[13] = 12;
-        var streams = new[] { positions, alpha, colors, scales, rotations };
         if (version < 4)
         {
             using var gz = new GZipStream(File.Create(path), CompressionLevel.Fastest);
