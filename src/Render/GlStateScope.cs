@@ -58,9 +58,9 @@ internal ref struct GlStateScope
         GL.glBindVertexArray((uint)_vao);
         GL.glBindBuffer(GL.ARRAY_BUFFER, (uint)_arrayBuffer);
         GL.glBindBuffer(GL.TEXTURE_BUFFER, (uint)_texBufferBinding);
-        Rebind(TextureUnit, _texBinding);
-        Rebind(ShTextureUnit, _shTexBinding);
-        Rebind(MaskTextureUnit, _maskTexBinding);
+        Bind(TextureUnit, (uint)_texBinding);
+        Bind(ShTextureUnit, (uint)_shTexBinding);
+        Bind(MaskTextureUnit, (uint)_maskTexBinding);
         GL.glActiveTexture((uint)_activeTexture);
         GL.glBlendFuncSeparate((uint)_srcRgb, (uint)_dstRgb, (uint)_srcA, (uint)_dstA);
         GL.glBlendEquationSeparate((uint)_eqRgb, (uint)_eqA);
@@ -76,10 +76,11 @@ internal ref struct GlStateScope
         return GL.GetInt(GL.TEXTURE_BINDING_BUFFER);
     }
 
-    private static unsafe void Rebind(uint unit, int texture)
+    /// <summary>Binds a buffer texture to one of the units above; the splat renderer binds through this too.</summary>
+    internal static unsafe void Bind(uint unit, uint texture)
     {
         GL.glActiveTexture(GL.TEXTURE0 + unit);
-        GL.glBindTexture(GL.TEXTURE_BUFFER, (uint)texture);
+        GL.glBindTexture(GL.TEXTURE_BUFFER, texture);
     }
 
     private static void SetEnabled(uint cap, byte on)

@@ -76,14 +76,14 @@ internal sealed partial class SplatRenderer
         GL.glEnableVertexAttribArray(0);
         GL.glVertexAttribDivisor(0, 1);
 
-        Bind(GlStateScope.TextureUnit, gpu.Texture);
+        GlStateScope.Bind(GlStateScope.TextureUnit, gpu.Texture);
         GL.glUniform1i(_uData, (int)GlStateScope.TextureUnit);
         int shDegree = gpu.ShTexels > 0 ? Math.Min(maxShDegree, data.ShDegree) : 0;
-        if (shDegree > 0) Bind(GlStateScope.ShTextureUnit, gpu.ShTexture);
+        if (shDegree > 0) GlStateScope.Bind(GlStateScope.ShTextureUnit, gpu.ShTexture);
         GL.glUniform1i(_uSH, (int)GlStateScope.ShTextureUnit);
         GL.glUniform1i(_uShDegree, shDegree);
         GL.glUniform1i(_uShTexels, gpu.ShTexels);
-        if (item.Mask is not null) Bind(GlStateScope.MaskTextureUnit, Mask(item.Asset.Id, item.Strength, item.Mask));
+        if (item.Mask is not null) GlStateScope.Bind(GlStateScope.MaskTextureUnit, Mask(item.Asset.Id, item.Strength, item.Mask));
         GL.glUniform1i(_uMask, (int)GlStateScope.MaskTextureUnit);
         GL.glUniform1i(_uUseMask, item.Mask is null ? 0 : 1);
 
@@ -232,15 +232,9 @@ internal sealed partial class SplatRenderer
         fixed (T* p = contents)
             GL.glBufferData(GL.TEXTURE_BUFFER, (IntPtr)(contents.Length * sizeof(T)), p, GL.STATIC_DRAW);
         GL.glGenTextures(1, &texture);
-        Bind(GlStateScope.TextureUnit, texture);
+        GlStateScope.Bind(GlStateScope.TextureUnit, texture);
         GL.glTexBuffer(GL.TEXTURE_BUFFER, format, buffer);
         return (buffer, texture);
-    }
-
-    private static unsafe void Bind(uint unit, uint texture)
-    {
-        GL.glActiveTexture(GL.TEXTURE0 + unit);
-        GL.glBindTexture(GL.TEXTURE_BUFFER, texture);
     }
 
     private static unsafe void Delete(uint buffer, uint texture)

@@ -70,22 +70,15 @@ public static class SplatFiles
     public static string Ply(string path, IReadOnlyList<Splat> splats, int shDegree = 0, float sh = 0)
     {
         int rest = shDegree switch { 1 => 9, 2 => 24, 3 => 45, _ => 0 };
-        var header = new StringBuilder($"ply\nformat binary_little_endian 1.0\nelement vertex {splats.Count}\n");
-        foreach (var name in new[] { "x", "y", "z", "f_dc_0", "f_dc_1", "f_dc_2" }
-            .Concat(Enumerable.Range(0, rest).Select(i => "f_rest_" + i))
-            .Concat(new[] { "opacity", "scale_0", "scale_1", "scale_2", "rot_0", "rot_1", "rot_2", "rot_3" }))
-            header.Append($"property float {name}\n");
-        header.Append("end_header\n");
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write(Encoding.ASCII.GetBytes(header.ToString()));
-        foreach (var s in splats)
+        var names = new[] { "x", "y", "z", "f_dc_0", "f_dc_1", "f_dc_2" }.Concat(Enumerable.Range(0, rest).Select(i => "f_rest_" + i))
+            .Concat(new[] { "opacity", "scale_0", "scale_1", "scale_2", "rot_0", "rot_1", "rot_2", "rot_3" });
+        var rows = splats.Select(s =>
         {
-            foreach (var v in new[] { s.X, s.Y, s.Z, (s.R - 0.5f) / C0, (s.G - 0.5f) / C0, (s.B - 0.5f) / C0 }) w.Write(v);
-            for (int i = 0; i < rest; i++) w.Write(sh);
             float logSize = MathF.Log(s.Size);
-            foreach (var v in new[] { MathF.Log(s.Alpha / (1 - s.Alpha)), logSize, logSize, logSize, 1f, 0f, 0f, 0f }) w.Write(v);
-        }
-        return path;
+            return new[] { s.X, s.Y, s.Z, (s.R - 0.5f) / C0, (s.G - 0.5f) / C0, (s.B - 0.5f) / C0 }.Concat(Enumerable.Repeat(sh, rest))
+                .Concat(new[] { MathF.Log(s.Alpha / (1 - s.Alpha)), logSize, logSize, logSize, 1f, 0f, 0f, 0f }).Select(v => (double)v).ToArray();
+        });
+        return PlyOf(path, "binary_little_endian", ("vertex", string.Join(", ", names.Select(n => "float " + n)), rows.ToArray()));
     }
 
     /// <summary>
