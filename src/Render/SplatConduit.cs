@@ -91,6 +91,10 @@ internal sealed class SplatConduit : DisplayConduit
 
     protected override void PostDrawObjects(DrawEventArgs e)
     {
+        // Periodic housekeeping: drop sorters/GPU orders for proxies that are gone. It runs ahead
+        // of the bail-outs below, so it still runs once every proxy is deleted or hidden.
+        if (++_frame % 600 == 0 && _sorters.Count > 0) Housekeeping();
+
         // Bail out before clearing the item list when no proxy exists anywhere, so a document
         // without splats pays nothing per frame.
         if (SplatProxyObject.LiveSerials.Count == 0) return;
@@ -156,9 +160,6 @@ internal sealed class SplatConduit : DisplayConduit
         // DrawSplats returns false only when no renderer exists; per-item failures inside it are
         // already drawn as points.
         if (!splatted) DrawPoints(e);
-
-        // Periodic housekeeping: drop sorters/GPU orders for proxies that are gone.
-        if (++_frame % 600 == 0) Housekeeping();
     }
 
     private unsafe bool DrawSplats(DrawEventArgs e, RhinoViewport vp)
