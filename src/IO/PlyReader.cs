@@ -181,9 +181,9 @@ namespace GaussianSplat.IO
             {
                 // DC spherical-harmonic coefficients become base colour via 0.5 + C0·dc, where C0
                 // is the degree-0 basis constant; a dc of 0 gives mid grey 0.5.
-                r = 0.5f + 0.2820948f * (float)v[idc0];
-                g = 0.5f + 0.2820948f * (float)v[idc1];
-                b = 0.5f + 0.2820948f * (float)v[idc2];
+                r = 0.5f + SplatData.ShC0 * (float)v[idc0];
+                g = 0.5f + SplatData.ShC0 * (float)v[idc1];
+                b = 0.5f + SplatData.ShC0 * (float)v[idc2];
             }
             else if (hasRgb)
             {

@@ -62,18 +62,18 @@ namespace GaussianSplat.IO
             if (magic != Magic) throw new InvalidDataException("Not an SPZ file (bad magic).");
             if (version < 1 || version > 3) throw new InvalidDataException($"Unsupported SPZ version {version}.");
 
-            int quatBytesPerSplat = version == 1 ? 6 : 9;
-            int shComp = version >= 3 ? 4 : 3; // rotation bytes per splat
+            int posBytesPerSplat = version == 1 ? 6 : 9;
+            int rotBytesPerSplat = version >= 3 ? 4 : 3;
 
             int posOff = 16;
             // Sections follow one another with no padding, so each offset is the previous one plus
             // n times its per-splat size. With n = 10 under version 2: alpha at 106, colour at
-            // 116, scales at 146, rotation at 176, SH at 216.
-            int alphaOff = checked(posOff + n * quatBytesPerSplat);
+            // 116, scales at 146, rotation at 176, SH at 206.
+            int alphaOff = checked(posOff + n * posBytesPerSplat);
             int colorOff = checked(alphaOff + n);
             int scaleOff = checked(colorOff + n * 3);
             int rotOff = checked(scaleOff + n * 3);
-            int shOff = checked(rotOff + n * shComp);
+            int shOff = checked(rotOff + n * rotBytesPerSplat);
 
             int reqDeg = raw[12]; // shDegree byte
             int coeffs = SplatData.CoeffsForDegree(reqDeg);
@@ -86,8 +86,8 @@ namespace GaussianSplat.IO
 
             Memory<byte> all = raw.AsMemory();
             return Decode(n, version, fracBits,
-                all.Slice(posOff, n * quatBytesPerSplat), all.Slice(alphaOff, n),
-                all.Slice(colorOff, n * 3), all.Slice(scaleOff, n * 3), all.Slice(rotOff, n * shComp),
+                all.Slice(posOff, n * posBytesPerSplat), all.Slice(alphaOff, n),
+                all.Slice(colorOff, n * 3), all.Slice(scaleOff, n * 3), all.Slice(rotOff, n * rotBytesPerSplat),
                 reqDeg, all.Slice(shOff, shBytes));
         }
 
@@ -200,9 +200,9 @@ namespace GaussianSplat.IO
                 // Colour bytes hold the DC coefficient scaled by ColorScale around 0.5; a byte of
                 // 255 gives a DC of about 3.33, which becomes a colour of about 1.44, so values
                 // can exceed 1.
-                float r = 0.5f + 0.2820948f * ((col[cb + 0] / 255f - 0.5f) / ColorScale);
-                float g = 0.5f + 0.2820948f * ((col[cb + 1] / 255f - 0.5f) / ColorScale);
-                float bb = 0.5f + 0.2820948f * ((col[cb + 2] / 255f - 0.5f) / ColorScale);
+                float r = 0.5f + SplatData.ShC0 * ((col[cb + 0] / 255f - 0.5f) / ColorScale);
+                float g = 0.5f + SplatData.ShC0 * ((col[cb + 1] / 255f - 0.5f) / ColorScale);
+                float bb = 0.5f + SplatData.ShC0 * ((col[cb + 2] / 255f - 0.5f) / ColorScale);
 
                 // A byte v gives ln s = v/16 - 10; for example, 160 gives ln s = 0, so s = 1.
                 float sx = MathF.Exp(scl[cb + 0] / 16f - 10f);
