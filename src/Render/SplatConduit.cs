@@ -36,9 +36,9 @@ internal sealed class SplatConduit : DisplayConduit
     public static SnapDetail SnapDetail { get; set; } = SnapDetail.Medium;
 
     /// <summary>Live in-dialog preview override: proxy serial → candidate crop
-    /// (model transform + settings). Wins over the proxy's stored crop for just
+    /// (box-to-local transform + settings). Wins over the proxy's stored crop for just
     /// that frame; nothing is committed (undo stays clean).</summary>
-    public static Dictionary<uint, (Transform Model, CropSettings Crop)> CropPreview { get; } = new();
+    public static Dictionary<uint, (Transform BoxToLocal, CropSettings Crop)> CropPreview { get; } = new();
 
     /// <summary>Live crop-to gizmo preview: serial → candidate model transform
     /// (drawn as an orange box). Empty outside the gizmo.</summary>
@@ -62,19 +62,19 @@ internal sealed class SplatConduit : DisplayConduit
     protected override void DrawForeground(DrawEventArgs e)
     {
         // Crop handles stay visible in every viewport.
-        foreach (var (serial, (model, cs)) in CropPreview)
+        foreach (var (serial, (boxToLocal, _)) in CropPreview)
         {
-            if (!CropModel.TryGetValue(serial, out var baseT)) continue;
-            var combined = baseT * model;
+            if (!CropModel.TryGetValue(serial, out var model)) continue;
+            var combined = model * boxToLocal;
             var col = Color.FromArgb(255, 200, 0);
             SplatProxyObject.DrawBox(e.Display, combined, col, 2);
-            for (int h = 0; h < 7; h++)
+            for (int h = 0; h < SplatCropCommand.HandleCount; h++)
             {
                 bool hot = h == SplatCropCommand.HotHandle;
                 var hp = combined * SplatCropCommand.HandleInBox(h);
-                if (h == 6)
+                if (h == SplatCropCommand.RotateHandle)
                 {
-                    // Rotate knob (above the +Z face): stem from the box centre +
+                    // Rotate knob (beyond the +X face, at the top): stem from the top centre +
                     // cyan round point so it reads distinct from the other knobs.
                     var rot = Color.FromArgb(0, 200, 255);
                     e.Display.DrawLine(combined * new Point3d(0.5, 0.5, 1.0), hp, rot, 2);
@@ -115,7 +115,7 @@ internal sealed class SplatConduit : DisplayConduit
             // A layer index outside the table is not treated as hidden; only a valid index whose
             // layer is off skips the proxy.
             if (li >= 0 && li < doc.Layers.Count && !doc.Layers[li].IsVisible) continue;
-            if (!p.TryGetTransforms(out var model, out var align)) continue;
+            if (!p.TryGetTransforms(out var model, out var boxToLocal)) continue;
 
             // Nonblocking: draw what is ready.
             var asset = SplatCache.GetOrBeginLoad(p.SourcePath);
@@ -124,10 +124,10 @@ internal sealed class SplatConduit : DisplayConduit
             var crop = p.Crop;
             // An active crop preview replaces both the crop box placement and the settings for
             // this frame only; the stored crop is left untouched.
-            if (CropPreview.TryGetValue(serial, out var pv)) { align = pv.Model; crop = pv.Crop; }
+            if (CropPreview.TryGetValue(serial, out var pv)) { boxToLocal = pv.BoxToLocal; crop = pv.Crop; }
             // The item stores the inverse of the box placement, so a singular crop transform hides
             // the proxy instead of drawing it with a bad mask.
-            if (!align.TryGetInverse(out var alignInv)) continue;
+            if (!boxToLocal.TryGetInverse(out var localToBox)) continue;
 
             // Floaters crop needs the neighbour cloud; skip (show nothing) until built.
             AutoCropResult? mask = null;
@@ -139,7 +139,7 @@ internal sealed class SplatConduit : DisplayConduit
                 if (mask is null) continue;
             }
 
-            _visible.Add(new Item(p, asset, model, alignInv, mask, crop.Strength));
+            _visible.Add(new Item(p, asset, model, localToBox, mask, crop.Strength));
         }
         if (_visible.Count == 0) return;
 
@@ -177,13 +177,12 @@ internal sealed class SplatConduit : DisplayConduit
         // The camera matrix layout is detected rather than assumed: an affine matrix has 0,0,0,1
         // in its fourth column when stored column-major.
         bool colMajor = IsColumnMajor(affine);
-        var viewRhno = FromGL(affine, colMajor);
+        var view = FromGL(affine, colMajor);
         var proj = FromGL(e.Display.GetOpenGLCameraToClip(), colMajor);
 
         // Real framebuffer size.
-        const uint GL_VIEWPORT = 0x0BA2;
         int* vpRect = stackalloc int[4];
-        GL.glGetIntegerv(GL_VIEWPORT, vpRect);
+        GL.glGetIntegerv(GL.VIEWPORT, vpRect);
         int w = vpRect[2], h = vpRect[3];
         // Returns true so the caller does not fall back to points for a zero-sized framebuffer.
         if (w <= 0 || h <= 0) return true; // nothing to draw this frame
@@ -194,7 +193,7 @@ internal sealed class SplatConduit : DisplayConduit
 
         foreach (var it in _visible)
         {
-            var modelview = viewRhno * it.Model;
+            var modelview = view * it.Model;
             var sorter = GetSorter(it.Proxy.RuntimeSerialNumber, vp.Id, it.Asset);
             sorter.LastUsed = DateTime.UtcNow;
             // Only the third row of the modelview is passed, which is enough for view-space depth.
@@ -244,8 +243,8 @@ internal sealed class SplatConduit : DisplayConduit
         if (System.Convert.ToInt32(_lwUsage.GetValue(attr)) == 0
             && e.RhinoDoc is not null)
         {
-            var doc = e.RhinoDoc.RenderSettings.LinearWorkflow;
-            post = doc.PostProcessFrameBuffer; pre = doc.PostProcessGamma;
+            var workflow = e.RhinoDoc.RenderSettings.LinearWorkflow;
+            post = workflow.PostProcessFrameBuffer; pre = workflow.PostProcessGamma;
         }
         else
         {
@@ -293,7 +292,7 @@ internal sealed class SplatConduit : DisplayConduit
         {
             bool exists = false;
             foreach (var s in SplatProxyObject.LiveSerials)
-                if (s == kv.Key.Item1) { exists = true; break; }
+                if (s == kv.Key.Serial) { exists = true; break; }
             // The inner scan is linear in the number of live proxies per sorter, which is
             // acceptable at a 600-frame interval. A sorter idle more than 60 seconds is dropped
             // even if its proxy still exists.
@@ -305,7 +304,7 @@ internal sealed class SplatConduit : DisplayConduit
         {
             // GPU pair orders are keyed by (serial, viewport) exactly like the sorters.
             foreach (var key in r.OrderKeys)
-                if (!_sorters.ContainsKey(key)) r.ReleaseOrder(key.Item1, key.Item2);
+                if (!_sorters.ContainsKey(key)) r.ReleaseOrder(key.Serial, key.Viewport);
             var usedIds = new HashSet<int>();
             foreach (var kv in _sorters) usedIds.Add(kv.Value.Id);
             // Assets no longer referenced by any remaining sorter are released by id.

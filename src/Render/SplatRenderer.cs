@@ -34,7 +34,7 @@ internal sealed partial class SplatRenderer
     public bool Failed { get; private set; }
 
     private readonly Dictionary<int, GpuAsset> _assets = new();
-    private readonly Dictionary<(int AssetId, CropStrength St), (uint Buf, uint Tex, AutoCropResult Src)> _masks = new();
+    private readonly Dictionary<(int AssetId, CropStrength Strength), (uint Buf, uint Tex, AutoCropResult Src)> _masks = new();
     private readonly Dictionary<(uint, Guid), GpuOrder> _orders = new();
 
     private SplatRenderer(nint ctx) { _context = ctx; }
@@ -81,7 +81,7 @@ internal sealed partial class SplatRenderer
     /// A copy of the keys is returned so ReleaseOrder can remove entries while the caller is still
     /// iterating.
     /// </summary>
-    public IEnumerable<(uint SerialOrEmpty, Guid Viewport)> OrderKeys => new List<(uint, Guid)>(_orders.Keys);
+    public IEnumerable<(uint Serial, Guid Viewport)> OrderKeys => new List<(uint, Guid)>(_orders.Keys);
 
     /// <summary>Writes the transform as a column-major 4x4 float matrix.</summary>
     private static unsafe void ToColumnMajor(Transform t, float* m)
