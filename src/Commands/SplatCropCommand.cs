@@ -95,9 +95,9 @@ public class SplatCropCommand : Command
                 var handle = bl2w * HandleInBox(RotateHandle);
                 // The cursor ray is cut with a horizontal plane through the handle so the angle is
                 // measured at the handle's height rather than at the center's.
-                var center2 = new Plane(handle, Vector3d.ZAxis);
+                var handlePlane = new Plane(handle, Vector3d.ZAxis);
                 if (e.Viewport.GetFrustumLine(e.WindowPoint.X, e.WindowPoint.Y, out Line rotLine) &&
-                    Intersection.LinePlane(rotLine, center2, out double tr))
+                    Intersection.LinePlane(rotLine, handlePlane, out double tr))
                 {
                     var v0 = handle - center;
                     var v1 = rotLine.PointAt(tr) - center;

@@ -21,7 +21,7 @@ public class SplatSettingsCommand : Command
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
         var scale = new OptionDouble(SplatConduit.SplatScale, 0.01, 10.0);
-        var mode2 = new OptionToggle(SplatConduit.UseSplatRendering, "Points", "Splats");
+        var display = new OptionToggle(SplatConduit.UseSplatRendering, "Points", "Splats");
         var sh = new OptionInteger(SplatConduit.MaxShDegree, 0, 3);
         var autoCrop = new OptionToggle(SplatConduit.AutoCropOnImport, "Off", "On");
         var leveled = new OptionToggle(SplatConduit.LevelOnImport, "Off", "On");
@@ -29,7 +29,7 @@ public class SplatSettingsCommand : Command
         go.SetCommandPrompt("Gaussian splat settings");
         go.AcceptNothing(true);
         go.AddOptionDouble("SplatScale", ref scale);
-        go.AddOptionToggle("Display", ref mode2);
+        go.AddOptionToggle("Display", ref display);
         go.AddOptionInteger("ViewDependentColor", ref sh, "Max spherical harmonics degree (0 = off)");
         go.AddOptionToggle("AutoCropOnImport", ref autoCrop);
         go.AddOptionToggle("LevelOnImport", ref leveled);
@@ -46,7 +46,7 @@ public class SplatSettingsCommand : Command
                 break;
             }
             SplatConduit.SplatScale = (float)scale.CurrentValue;
-            SplatConduit.UseSplatRendering = mode2.CurrentValue;
+            SplatConduit.UseSplatRendering = display.CurrentValue;
             SplatConduit.MaxShDegree = sh.CurrentValue;
             SplatConduit.AutoCropOnImport = autoCrop.CurrentValue;
             SplatConduit.LevelOnImport = leveled.CurrentValue;
